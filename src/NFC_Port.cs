@@ -906,7 +906,7 @@ namespace ZenvoLix
             Send("0108000304FD0000", 100);// felica off
             Send("010A0003041000010000", 100);// Felica 스캔 Stop
             Send("010C00030410002101080000", 100);// 카드 모드 Detect
-            data = SendForUID("0109000304A0010000", 100);// 카드 UID
+            data = SendForUID("0109000304A0010000", 100).Split(',')[^1];// 카드 UID
             Send("010A0003041000200000", 100);// Felica 스캔 Start
             Send("010A0003041850000000", 100);// 연결된 카드 정보 읽기
             Send("010D000304A2" + data + "0000", 100);
