@@ -387,7 +387,6 @@ namespace ZenvoLix
                             }
                             notFinish = data.Length - index;
                         }
-                        total_len = 0;
                     }
                     else
                     {
@@ -408,7 +407,6 @@ namespace ZenvoLix
                             notFinish = data.Length - index;
                         }
 
-                        total_len = 0;
                     }
                 }
                 // Nothing is carried over once the data is fully used or too large to be
@@ -526,11 +524,13 @@ namespace ZenvoLix
         }
         /// <summary>
         /// Call repeatedly: cmd_index 0..8 picks the next set-up frame, and after that every call
-        /// reads and parses UIDs. cmd_index 4 matches no branch and falls through to reading.
+        /// reads and parses UIDs. cmd_index 4 has no frame and is passed over.
         /// </summary>
         public string doTimer0()
         {
             string ret = "";
+            if (cmd_index == 4)
+                cmd_index++;
             
                 // debug selects between the two frame layouts; both sequences send the same steps.
                 if (debug == 1)

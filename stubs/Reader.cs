@@ -123,14 +123,6 @@ namespace ReaderStub
             }
         }
 
-        public Card Card(int index)
-        {
-            lock (_gate)
-            {
-                return _cards[index];
-            }
-        }
-
         public void Dispose()
         {
             _stop = true;

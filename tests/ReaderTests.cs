@@ -1,6 +1,3 @@
-using System;
-using System.Diagnostics;
-using ReaderStub;
 using Xunit;
 using ZenvoLix;
 
@@ -9,32 +6,14 @@ namespace ZenvoLix.Tests
     /// <summary>
     /// The text-protocol jobs of NFC_Port, run against the reader stand-in on its pseudo-terminal.
     /// </summary>
-    public class ReaderTests : IDisposable
+    public class ReaderTests : StandInTest
     {
         const string CardA = "A:04A1B2C3";
         const string Zeros = "000000000000000000000000";
-        readonly Reader reader = new Reader();
-        readonly NFC_Port nfc = new NFC_Port();
-
-        public ReaderTests()
-        {
-            nfc.Init(reader.Path);
-        }
-
-        public void Dispose()
-        {
-            nfc.Close();
-            reader.Dispose();
-        }
 
         string FirstUID()
         {
-            string uid = "";
-            for (Stopwatch watch = Stopwatch.StartNew(); uid == "" && watch.ElapsedMilliseconds < 1500;)
-            {
-                uid = nfc.GetUID();
-            }
-            return uid;
+            return Until(nfc.GetUID, 1500);
         }
 
         [Fact]
