@@ -406,7 +406,6 @@ namespace ZenvoLix
                             }
                             notFinish = data.Length - index;
                         }
-
                     }
                 }
                 // Nothing is carried over once the data is fully used or too large to be
