@@ -43,8 +43,8 @@ namespace ZenvoLix
         }
 
         /// <summary>
-        /// Returns null when the port is closed, the full unresized buffer on timeout, and
-        /// otherwise an array trimmed to exactly the bytes read.
+        /// Returns null when the port is closed, an empty array on timeout, and otherwise an array
+        /// trimmed to exactly the bytes read.
         /// </summary>
         public byte[] ReadPortb()
         {
@@ -60,7 +60,7 @@ namespace ZenvoLix
                 }
                 catch (System.TimeoutException)
                 {
-                    
+                    Array.Resize<byte>(ref buffer, 0);
                 }
             }
 

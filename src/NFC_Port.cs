@@ -25,9 +25,9 @@ namespace ZenvoLix
         private int preEnd = 0;
         private int preLen = 0;
         /// <summary>
-        /// Carry-over for partial frames. A tail longer than 512 bytes would overflow this array.
+        /// Carry-over for partial frames, as long as the longest data that parserUID takes.
         /// </summary>
-        byte[] tmpbyte=new byte[512];
+        byte[] tmpbyte=new byte[3072];
         private enum tag
         {
             TAG_14443A,
@@ -259,7 +259,7 @@ namespace ZenvoLix
                                         if (uid_count > 0)
                                         {
 
-                                            if (total_len >= data_len + 18)
+                                            if (total_len >= len)
                                             {
                                                 total_len -= 18;
 
@@ -269,6 +269,7 @@ namespace ZenvoLix
                                                     total_len--;
                                                 }
                                                 uid_count--;
+                                                len -= 18 + data_len;
                                             }
                                             else
                                             {
@@ -277,7 +278,7 @@ namespace ZenvoLix
                                                     tmpbyte[i - index] = data[i];
                                                 }
                                                 notFinish = data.Length - index;
-                                                total_len = 0;
+                                                break;
                                             }
                                         }
                                         else
@@ -311,6 +312,7 @@ namespace ZenvoLix
                                                 total_len--;
                                             }
                                             uid_count--;
+                                            len -= 6 + data_len;
                                         }
                                         else
                                         {
@@ -346,6 +348,7 @@ namespace ZenvoLix
                                             total_len--;
                                         }
                                         uid_count--;
+                                        len -= 18 + data_len;
                                     }
                                     else
                                     {
@@ -370,6 +373,16 @@ namespace ZenvoLix
                                             data[i - 16] = data[i];
                                         }
                                         Array.Resize<byte>(ref data, data.Length - 16);
+                                        if (total_len >= 20)
+                                        {
+                                            len = (data[index + 7] << 8 | data[index + 8]) + 9;
+                                            data_len = data[index + 17];
+                                            uid_count = data[index + 11];
+                                        }
+                                        else
+                                        {
+                                            len = 20;
+                                        }
                                     }
                                 }
 
@@ -1275,9 +1288,7 @@ namespace ZenvoLix
             int start = stream.IndexOf('[');
             if (last < start)
             {
-                // The search restarts from start, so the position is relative to start rather than
-                // to the string. It is used only in the start/last comparison below.
-                last = stream.Substring(start).IndexOf('[');
+                last = stream.IndexOf(']', start);
             }
             string Ret="";
             if (start >= 0 && last >= 0)
@@ -1519,7 +1530,7 @@ namespace ZenvoLix
 
             if (last < start)
             {
-                last = stream.Substring(start).IndexOf('[');
+                last = stream.IndexOf(']', start);
             }
             string Ret = "";
             if (start >= 0 && last >= 0)
