@@ -1130,10 +1130,8 @@ namespace ZenvoLix
             Expecting curr_state = Expecting.ANY;
             int hex_value = 0;
             string retString = "";
-            Char c;
-            foreach (char c_loopVariable in s)
+            foreach (char c in s)
             {
-                c = c_loopVariable;
                 switch (curr_state)
                 {
                     case Expecting.ANY:
