@@ -114,14 +114,12 @@ namespace ZenvoLix
             string ret = "";
             try
             {
-                string command = cmd;
-                
                     // 공백문자 
                     char[] cc = new char[1];
                     cc[0] = ' ';
                     // Runs of spaces produce empty entries; their bytes stay 0 but are still sent,
                     // so the frame grows by one zero byte per extra space.
-                    string[] hexArray = command.Split(cc);
+                    string[] hexArray = cmd.Split(cc);
                     // 공백문자로 구분된 문자열을 Byte로 변경하여 한바이트씩 단말기로 전송                
                     byte[] b = new byte[hexArray.Length];
                     for (int i = 0; i < hexArray.Length; i++)
@@ -193,7 +191,6 @@ namespace ZenvoLix
         /// </summary>
         public string parserUID(byte[] data)
         {
-            string data2 = "";//bt
             string ret = "";
             int len = 0;
             int data_len = 0;
@@ -428,9 +425,8 @@ namespace ZenvoLix
                     
                     notFinish = 0;
                 }
-                data2 = ret;
             }
-            return data2;
+            return ret;
             
         }
         #endregion
@@ -442,7 +438,6 @@ namespace ZenvoLix
         /// </summary>
         public string parserLEGICUID(byte[] data)
         {
-            string data2 = "";//bt
             string ret = "";
             int index = 5;
             int len = 0;
@@ -462,11 +457,10 @@ namespace ZenvoLix
                 
                 if (uid_count > 0 && total_len >= len+ data_len)
                 {                    
-                    data2 = "";
                     for (index = len; index < len + data_len; index++)
                     {
                         
-                        data2 += IntTo2byteHex(data[index]);                       
+                        ret += IntTo2byteHex(data[index]);                       
                     }
                     uid_count--;
 
@@ -474,7 +468,7 @@ namespace ZenvoLix
                     {
                         data_len = data[index++];
                         len = index;
-                        data2 += ",";
+                        ret += ",";
                         // A UID truncated by the end of the buffer leaves uid_count unchanged and
                         // index past the data, which ends the loop.
                         if (total_len >= len + data_len)
@@ -482,14 +476,13 @@ namespace ZenvoLix
                             for (index = len; index < len + data_len; index++)
                             {
 
-                                data2 += IntTo2byteHex(data[index]);
+                                ret += IntTo2byteHex(data[index]);
                             }
                             uid_count--;
                         }
                         
                     }
                 }
-                ret = data2;
             }
             return ret;
         }
